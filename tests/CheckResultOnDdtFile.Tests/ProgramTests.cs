@@ -11,7 +11,7 @@ namespace CheckResultOnDdtFile.Tests
     /// Runs the built program as a process, the way its users do, on files written into a
     /// temporary folder that is also its working directory.
     /// </summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         private static readonly XNamespace Ddt = "http://www-diag.renault.com/2002/ECU";
         private const String DdtText = "<xml><Target xmlns=\"http://www-diag.renault.com/2002/ECU\"><Checks/><Data/><Checks/></Target></xml>";
@@ -20,6 +20,11 @@ namespace CheckResultOnDdtFile.Tests
         private const String Folder = "<folder>";
 
         private readonly String folder = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
 
         private Int32 Run(params String[] args)
         {
@@ -83,7 +88,7 @@ namespace CheckResultOnDdtFile.Tests
         }
 
         [Theory]
-        [InlineData(-1, DdtText, ReportText, "ecu.xml")]
+        [InlineData(-1, DdtText, null, "ecu.xml")]
         [InlineData(-1, DdtText, ReportText, "ecu.xml", "ecu.xml_report.xml", "extra")]
         [InlineData(-3, DdtText, ReportText, "http_ecu.xml", "http_ecu.xml_report.xml")]
         [InlineData(-3, DdtText, ReportText, "file:ecu.xml", "file:ecu.xml_report.xml")]
@@ -110,7 +115,7 @@ namespace CheckResultOnDdtFile.Tests
             }
             if (report != null)
             {
-                File.WriteAllText(Path.Combine(folder, args.Length > 1 ? args[1] : "ecu.xml_report.xml"), report);
+                File.WriteAllText(Path.Combine(folder, args[1]), report);
             }
 
             Assert.Equal(exitCode, Run(args));
