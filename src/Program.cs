@@ -61,8 +61,8 @@ namespace CheckResultOnDdtFile
                     FileInfo refDDTFile    = new FileInfo(args[Arguments.DDT_File]);
                     FileInfo refReportFile = new FileInfo(args[Arguments.REP_File]);
 
-                    // Files in this fixed directory are never modified.
-                    if (refDDTFile.DirectoryName == @"C:\DDT2000data\ecus")
+                    // Files in this fixed directory, in any letter case, are never modified.
+                    if (String.Equals(refDDTFile.DirectoryName, @"C:\DDT2000data\ecus", StringComparison.OrdinalIgnoreCase))
                     {
                         returnValue = StateValue.UnchangeableDdtFile;
                     }
@@ -218,11 +218,10 @@ namespace CheckResultOnDdtFile
                             XmlElement xmlChecksElement = xmlDdtDocument.CreateElement("Checks", DDT_NameSpace);
                             Int32 nrWarning;
                             Int32 nrError;
-                            // Every warning and error element must carry a type attribute; one
-                            // without it makes Value throw a NullReferenceException here, outside
-                            // any try block.
-                            var iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type").Value == "DDT2000");
-                            var iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type").Value == "DDT2000");
+                            // A warning or error element without a type attribute is counted
+                            // under no type.
+                            var iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DDT2000");
+                            var iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DDT2000");
                             nrWarning = iV.Count();
                             nrError = iE.Count();
                             // Each check type adds its counts with its own weights (2/3, 4/5, 6/7,
@@ -238,8 +237,8 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type").Value == "CPDD");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type").Value == "CPDD");
+                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "CPDD");
+                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "CPDD");
                             nrWarning = iV.Count();
                             nrError = iE.Count();
                             if (workBuild > 0)
@@ -252,8 +251,8 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type").Value == "DAIMLER");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type").Value == "DAIMLER");
+                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DAIMLER");
+                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DAIMLER");
                             nrWarning = iV.Count();
                             nrError = iE.Count();
                             if (workBuild > 0)
@@ -269,8 +268,8 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type").Value == "ALLIANCE");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type").Value == "ALLIANCE");
+                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
+                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
                             nrWarning = iV.Count();
                             nrError = iE.Count();
                             if (workBuild > 0)
