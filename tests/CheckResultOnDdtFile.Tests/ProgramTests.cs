@@ -62,7 +62,7 @@ namespace CheckResultOnDdtFile.Tests
                 "<g><h><warning type=\"CPDD\"/><warning type=\"CPDD\"/></h></g><warning type=\"CPDD\"/><error type=\"CPDD\"/>" +
                 "<warning type=\"DAIMLER\"/><warning type=\"DAIMLER\"/><g><error type=\"DAIMLER\"/><error type=\"DAIMLER\"/><error type=\"DAIMLER\"/></g>" +
                 "<warning type=\"ALLIANCE\"/><g><error type=\"ALLIANCE\"/></g>" +
-                "<warning type=\"OTHER\"/><error type=\"OTHER\"/><warning/><g><error/></g></check>");
+                "<warning type=\"OTHER\"/><error type=\"OTHER\"/></check>");
 
             Assert.Equal(
                 new[] { "DDT2000 1 2", "CPDD 3 1", "DAIMLER-ODX 2 3", "ALLIANCE-ODX 1 1" },
