@@ -40,7 +40,7 @@ namespace CheckResultOnDdtFile
             StateValue       returnValue       = StateValue.OK;
 
             // Exactly two arguments are expected: the DDT file path, then the report file path.
-            if (args.Count() != (Int32)Arguments.Number)
+            if (args.Count() != Arguments.Number)
             {
                 returnValue = StateValue.ArgumentError;
             }
