@@ -220,10 +220,10 @@ namespace CheckResultOnDdtFile
                             Int32 nrError;
                             // A warning or error element without a type attribute is counted
                             // under no type.
-                            var iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DDT2000");
-                            var iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DDT2000");
-                            nrWarning = iV.Count();
-                            nrError = iE.Count();
+                            var warnings = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DDT2000");
+                            var errors = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DDT2000");
+                            nrWarning = warnings.Count();
+                            nrError = errors.Count();
                             // Each check type adds its counts with its own weights (2/3, 4/5, 6/7,
                             // 8/9) only while workBuild is still positive, so a failed parse stays
                             // at -1 and no Build is written.
@@ -237,10 +237,10 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "CPDD");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "CPDD");
-                            nrWarning = iV.Count();
-                            nrError = iE.Count();
+                            warnings = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "CPDD");
+                            errors = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "CPDD");
+                            nrWarning = warnings.Count();
+                            nrError = errors.Count();
                             if (workBuild > 0)
                             {
                                 workBuild = workBuild + (4 * nrWarning) + (5 * nrError);
@@ -251,10 +251,10 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DAIMLER");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DAIMLER");
-                            nrWarning = iV.Count();
-                            nrError = iE.Count();
+                            warnings = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "DAIMLER");
+                            errors = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "DAIMLER");
+                            nrWarning = warnings.Count();
+                            nrError = errors.Count();
                             if (workBuild > 0)
                             {
                                 workBuild = workBuild + (6 * nrWarning) + (7 * nrError);
@@ -268,10 +268,10 @@ namespace CheckResultOnDdtFile
                             xmlCtrlElement.SetAttribute("Error", nrError.ToString());
                             xmlChecksElement.AppendChild(xmlCtrlElement);
 
-                            iV = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
-                            iE = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
-                            nrWarning = iV.Count();
-                            nrError = iE.Count();
+                            warnings = xDocCheckerReport.Descendants("warning").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
+                            errors = xDocCheckerReport.Descendants("error").Where(x => x.Attribute("type")?.Value == "ALLIANCE");
+                            nrWarning = warnings.Count();
+                            nrError = errors.Count();
                             if (workBuild > 0)
                             {
                                 workBuild = workBuild + (8 * nrWarning) + (9 * nrError);
